@@ -136,10 +136,12 @@ public static class PhotonServer
 
     public static void RemovePlayer(Player player) => PhotonNetwork.CurrentRoom.Players.Remove(player.ActorNumber);
 
+    public static void LeaveRoom() => PhotonNetwork.CurrentRoom = null!;
+
     /// <summary>For tests: out of any room, with nothing sent and the host's flags as at start.</summary>
     public static void Reset()
     {
-        PhotonNetwork.CurrentRoom = null!;
+        LeaveRoom();
         PhotonNetwork.LocalPlayer = new Player(-1, "");
         PhotonNetwork.IsMessageQueueRunning = PhotonNetwork.PersistentObjectsOn = true;
         PhotonNetwork.persistentObjectsRoomClosed = false;
