@@ -32,9 +32,9 @@ public sealed class Scene
         Engine.Reset();
         PhotonServer.Reset();
         Run = new GameObject("Run Manager").AddComponent<RunManager>();
-        Run.levels = [new Level { name = "Level - Manor" }, new Level { name = "Level - Arctic" }];
-        Run.levelShop = new Level { name = "Level - Shop" };
-        Run.levelCurrent = Run.levelLobby = new Level { name = "Level - Lobby" };
+        Run.levels = [new Level { name = "Level One" }, new Level { name = "Level Two" }];
+        Run.levelShop = new Level { name = "Shop" };
+        Run.levelCurrent = Run.levelLobby = new Level { name = "Lobby" };
         Load();
     }
 

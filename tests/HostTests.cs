@@ -55,7 +55,7 @@ public class HostTests : GameTest
         Assert.False(room.IsVisible);
         Assert.False(SteamLobbyManager.instance.lobbyLocked);
         Assert.True(room.CustomProperties["MidGameJoin.Session"] is > 0);
-        Assert.Equal("Level - Manor", room.CustomProperties["MidGameJoin.Level"]);
+        Assert.Equal("Level One", room.CustomProperties["MidGameJoin.Level"]);
         Assert.Equal(0, room.CustomProperties["MidGameJoin.LevelsCompleted"]);
     }
 
@@ -138,12 +138,12 @@ public class HostTests : GameTest
     {
         var room = Host(generate: false);
         var view = Scene.Enemy.photonView;
-        view.RPC("PhysGrabPointActivate", RpcTarget.All);
+        view.RPC("OpenDoorRPC", RpcTarget.All);
         view.RPC("SetColorRPC", RpcTarget.Others);
         view.RPC("SpawnRPC", RpcTarget.All);
         Scene.Play(0.1f, 10, () => Scene.Generator.Generated);
         view.RPC("HingeBreakRPC", RpcTarget.Others);
-        view.RPC("PhysGrabPointActivate", RpcTarget.All);
+        view.RPC("OpenDoorRPC", RpcTarget.All);
 
         Assert.Equal(["AllBuffered", "OthersBuffered", "All", "OthersBuffered", "All"],
             PhotonServer.Sent.Skip(1).Select(s => s.To));
