@@ -25,6 +25,5 @@ public class EventData
 
 public struct SendOptions
 {
-    public static readonly SendOptions SendReliable = new() { Reliability = true };
-    public bool Reliability;
+    public static readonly SendOptions SendReliable = new();
 }
