@@ -86,8 +86,9 @@ public static class PhotonNetwork
         var clone = new GameObject(prefabName);
         foreach (var component in prefab.components.Where(c => c is not (Transform or PhotonView)))
             clone.AddComponent(component.GetType());
-        clone.AddComponent<PhotonView>().ViewID = ++lastViewId;
-        clone.GetComponent<PhotonView>().OwnerActorNr = LocalPlayer.ActorNumber;
+        var view = clone.AddComponent<PhotonView>();
+        view.ViewID = ++lastViewId;
+        view.OwnerActorNr = LocalPlayer.ActorNumber;
         clone.transform.position = position;
         clone.transform.rotation = rotation;
         return clone;
