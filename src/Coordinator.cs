@@ -52,11 +52,11 @@ internal sealed class Coordinator : MonoBehaviour
     // Only a ready message sent by the master client is passed on.
     static void OnEvent(EventData photonEvent)
     {
-        // Code 171 is the event that Host.SendReady raises, and it puts 1 under key 0. Any other
-        // event or payload is dropped here.
-        if (photonEvent.Code != 171) return;
+        // ReadyEventCode is the event that Host.SendReady raises, and it puts Version under
+        // KeyVersion. Any other event or payload is dropped here.
+        if (photonEvent.Code != Protocol.ReadyEventCode) return;
         if (photonEvent.CustomData is not Hashtable data) return;
-        if (data[(byte) 0] is not 1) return;
+        if (data[Protocol.KeyVersion] is not Protocol.Version) return;
 
         var sender = PhotonNetwork.CurrentRoom?.GetPlayer(photonEvent.Sender);
         if (sender != null && sender.IsMasterClient) Joiner.OnReady(data);

@@ -197,7 +197,7 @@ internal static class Host
             SendOptions.SendReliable);
         // A session of 0 makes a client who joins now treat the room as idle, because Joiner
         // requires a positive session.
-        room.SetCustomProperties(new Hashtable { { "MidGameJoin.Session", 0 } });
+        room.SetCustomProperties(new Hashtable { { Protocol.RoomSessionKey, 0 } });
 
         // Satisfies the precondition that TryOpenRoom waits for. Arrivals are dropped here, but
         // departures stay until the next level start clears them.
@@ -295,9 +295,9 @@ internal static class Host
         // count let it load the same level.
         room.SetCustomProperties(new Hashtable
         {
-            { "MidGameJoin.Session", session },
-            { "MidGameJoin.Level", run.levelCurrent.name },
-            { "MidGameJoin.LevelsCompleted", run.levelsCompleted }
+            { Protocol.RoomSessionKey, session },
+            { Protocol.RoomLevelKey, run.levelCurrent.name },
+            { Protocol.RoomLevelsCompletedKey, run.levelsCompleted }
         });
         PhotonNetwork.SetRoomOpen(true);
 
@@ -496,23 +496,23 @@ internal static class Host
             }
         }
 
-        // Key 0 holding 1 is what Coordinator checks before passing the message on. Key 1 is what
-        // Joiner compares with its session.
+        // The version under KeyVersion is what Coordinator checks before passing the message on.
+        // KeySession is what Joiner compares with its session.
         var data = new Hashtable
         {
-            { (byte) 0, 1 },
-            { (byte) 1, readySession },
-            { (byte) 2, dead },
-            { (byte) 3, ids.ToArray() },
-            { (byte) 4, original.ToArray() },
-            { (byte) 5, current.ToArray() },
-            { (byte) 6, discovered.ToArray() }
+            { Protocol.KeyVersion, Protocol.Version },
+            { Protocol.KeySession, readySession },
+            { Protocol.KeyDead, dead },
+            { Protocol.KeyValuableIds, ids.ToArray() },
+            { Protocol.KeyValuableOriginal, original.ToArray() },
+            { Protocol.KeyValuableCurrent, current.ToArray() },
+            { Protocol.KeyValuableDiscovered, discovered.ToArray() }
         };
 
-        // Raised as event 171, the code Coordinator listens for, reliably and to the arrival's
+        // Raised as ReadyEventCode, the code Coordinator listens for, reliably and to the arrival's
         // actor only.
         PhotonNetwork.RaiseEvent(
-            171,
+            Protocol.ReadyEventCode,
             data,
             new RaiseEventOptions { TargetActors = new[] { player.ActorNumber } },
             SendOptions.SendReliable);

@@ -57,13 +57,13 @@ internal static class Joiner
         var properties = PhotonNetwork.CurrentRoom?.CustomProperties;
         // A session that is missing, not an int, or not positive, such as the 0 the host sets on a
         // reload, means no level is running.
-        if (properties?["MidGameJoin.Session"] is not int hostSession || hostSession <= 0) return;
+        if (properties?[Protocol.RoomSessionKey] is not int hostSession || hostSession <= 0) return;
 
         active = true;
         session = hostSession;
-        levelName = properties["MidGameJoin.Level"] as string;
+        levelName = properties[Protocol.RoomLevelKey] as string;
         // Falls back to 0 when the count is absent or is not an int.
-        levelsCompleted = properties["MidGameJoin.LevelsCompleted"] is int completed ? completed : 0;
+        levelsCompleted = properties[Protocol.RoomLevelsCompletedKey] is int completed ? completed : 0;
         StatsManager.instance.statsSynced = false;
         Plugin.Log.LogInfo($"Joining a running level ({levelName}).");
     }
@@ -103,10 +103,10 @@ internal static class Joiner
     {
         // Ignored unless the client is still waiting, so a late or repeated message, or one from
         // another session, changes nothing.
-        if (!active || !waitingForHost || data[(byte) 1] is not int readySession || readySession != session) return;
+        if (!active || !waitingForHost || data[Protocol.KeySession] is not int readySession || readySession != session) return;
 
         ApplyValuables(data);
-        dieOnArrival = data[(byte) 2] is bool dead && dead;
+        dieOnArrival = data[Protocol.KeyDead] is bool dead && dead;
         waitingForHost = false;
     }
 
@@ -168,10 +168,10 @@ internal static class Joiner
     // Values and discovery of the host's valuables, matched by view ID.
     static void ApplyValuables(Hashtable data)
     {
-        if (data[(byte) 3] is not int[] ids ||
-            data[(byte) 4] is not float[] original ||
-            data[(byte) 5] is not float[] current ||
-            data[(byte) 6] is not bool[] discovered)
+        if (data[Protocol.KeyValuableIds] is not int[] ids ||
+            data[Protocol.KeyValuableOriginal] is not float[] original ||
+            data[Protocol.KeyValuableCurrent] is not float[] current ||
+            data[Protocol.KeyValuableDiscovered] is not bool[] discovered)
             return;
 
         // Only the length of the shortest array is used. For example, 5 IDs with 4 discovery flags
