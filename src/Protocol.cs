@@ -38,9 +38,6 @@ internal static class Protocol
 
     internal static void Announce()
     {
-        var self = PhotonNetwork.LocalPlayer;
-        var props = new Hashtable();
-        props.Add(PlayerKey, Version);
-        self.SetCustomProperties(props);
+        PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { { PlayerKey, Version } });
     }
 }
