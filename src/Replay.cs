@@ -53,7 +53,7 @@ internal static class Replay
             foreach (var item in items)
             {
                 if (item && GameAccess.ItemState(item) == ItemEquippable.ItemState.Held
-                    && !OwnerAvatar(item) && TryInstanceHash(item, out var h) && h == hash)
+                    && !OwnerAvatar(item) && TryInstanceHash(item, out var itemHash) && itemHash == hash)
                 {
                     item.photonView.RPC("RPC_UpdateItemState", RpcTarget.All,
                         (int)ItemEquippable.ItemState.Held, spot, avatar.photonView.ViewID);
@@ -159,13 +159,12 @@ internal static class Replay
 
     private static void DeadPlayers(Player player)
     {
-        var me = GameDirector.instance.PlayerList;
-        foreach (var p in me)
+        foreach (var avatar in GameDirector.instance.PlayerList)
         {
             // Skips the joiner's own avatar, and the death RPC goes only to the joiner.
-            if (p && p.photonView.OwnerActorNr != player.ActorNumber && GameAccess.DeadSet(p))
+            if (avatar && avatar.photonView.OwnerActorNr != player.ActorNumber && GameAccess.DeadSet(avatar))
             {
-                p.photonView.RPC("PlayerDeathRPC", player, -1);
+                avatar.photonView.RPC("PlayerDeathRPC", player, -1);
             }
         }
     }
